@@ -1,0 +1,170 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace SOLDANO.AuthorityCentral.Helpers
+{
+    /// <summary>
+    /// Holds the connection name used by every query and creates the role tables on first start.
+    /// </summary>
+    public class AuthorityDBHelper
+    {
+        public static string DataBaseConnectionName = "";
+        public static void Initialization(string dbname)
+        {
+            DataBaseConnectionName = dbname;
+            // Only the Role table is checked, so if Role exists while Authority or PageAuthority
+            // does not, those two are never created.
+            if (CheckHasTable())
+                return;
+
+            // Role must be created first because the foreign keys added for Authority and
+            // PageAuthority reference dbo.Role(RolePK).
+            CreateTable("Role", 1);
+            
+            CreateTable("Authority", 2);
+           
+            CreateTable("PageAuthority", 3);
+
+        }
+
+        private static bool CheckHasTable()
+        {
+            DbContext db = new DbContext(DataBaseConnectionName);
+            try
+            {
+                // Finds the table through information_schema, so a database with no Role table
+                // gives 0 rather than an error.
+                string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'dbo' AND table_name = 'Role';";
+                
+                var res = db.Database.SqlQuery<int>(sql).First();
+                if (res > 0)
+                    return true;
+                return false;
+            }
+            catch (System.Exception )
+            {
+                throw;
+            }
+
+
+        }
+        /// <summary>
+        /// The type argument chooses the column layout: 1 creates the role table, 2 the
+        /// user-to-role table, and 3 the page-to-role table. The table name is inserted into the
+        /// SQL text directly.
+        /// </summary>
+        private static bool CreateTable(string v,int type)
+        {
+            DbContext db = new DbContext(DataBaseConnectionName);
+            try
+            {
+                string sql = "";
+                if (type == 1)
+                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleName nvarchar(100),Description nvarchar(1000), UPDATED datetime2(3) )";
+                if (type == 2)
+                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleFK int not null,UserID nvarchar(100) not null, UPDATED datetime2(3) )";
+                if (type == 3)
+                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleFK int not null,ControllerName nvarchar(100),ActionName nvarchar(100), UPDATED datetime2(3) )";
+
+                var res = db.Database.ExecuteSqlCommand(sql);
+                // Each foreign key is added in a separate statement once its table exists.
+                if (type == 2)
+                {
+                    sql = "ALTER TABLE dbo.Authority "
+                        +"ADD CONSTRAINT Authority_Role "
+                        +"FOREIGN KEY(RoleFK) REFERENCES dbo.Role(RolePK); ";
+                    res = db.Database.ExecuteSqlCommand(sql);
+                }else if (type == 3)
+                {
+                    sql = "ALTER TABLE dbo.PageAuthority "
+                        + "ADD CONSTRAINT PageAuthority_Role "
+                        + "FOREIGN KEY(RoleFK) REFERENCES dbo.Role(RolePK); ";
+                    res = db.Database.ExecuteSqlCommand(sql);
+                }
+               
+                
+                return true;
+            }
+            catch (System.Exception e)
+            {
+                throw e;
+            }
+            finally
+            {
+                db.Dispose();
+            }
+        }
+        /// <summary>
+        /// Runs the SQL text exactly as given, with no parameters, and returns the affected-row
+        /// count that ExecuteSqlCommand reports.
+        /// </summary>
+        public static int SQLExcute(string sql)
+        {
+            DbContext db = new DbContext(DataBaseConnectionName);
+            try
+            {
+                var res = db.Database.ExecuteSqlCommand(sql);
+                return res;
+            }
+            catch (System.Exception e)
+            {
+                throw e;
+            }
+            finally
+            {
+                db.Dispose();
+            }
+        }
+        public static async Task<IEnumerable<dynamic>> SQLQueryAsync(string sql)
+        {
+            // The context is disposed in finally only after the awaited read has finished, so the
+            // connection stays open for the whole read.
+            DbContext db = new DbContext(DataBaseConnectionName);
+            try
+            {
+                var res = await DynamicListFromSql(db, sql);
+
+                return res;
+            }
+            catch (System.Exception e)
+            {
+                throw e;
+            }
+            finally
+            {
+                db.Dispose();
+            }
+        }
+        private static async Task<IEnumerable<dynamic>> DynamicListFromSql(DbContext db, string Sql)
+        {
+            List<dynamic> list = new List<dynamic>();
+            using (var cmd = db.Database.Connection.CreateCommand())
+            {
+                cmd.CommandText = Sql;
+                if (cmd.Connection.State != System.Data.ConnectionState.Open)
+                {
+                    cmd.Connection.Open();
+                }
+
+                using (DbDataReader dataReader = await cmd.ExecuteReaderAsync())
+                {
+                    while (dataReader.Read())
+                    {
+                        dynamic row = new System.Dynamic.ExpandoObject();
+                        for (var i = 0; i < dataReader.FieldCount; i++)
+                        {
+                            ((IDictionary<string, object>)row).Add(dataReader.GetName(i), dataReader[i]);
+                        }
+                        list.Add(row);
+                    }
+                }
+            }
+
+            return list;
+        }
+    }
+}
