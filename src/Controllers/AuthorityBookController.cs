@@ -64,7 +64,7 @@ namespace SOLDANO.AuthorityCentral.Controllers
             var Users = await AuthorityDBHelper.SQLQueryAsync("select * from dbo.Authority");
             foreach (var item in Users)
             {
-                var role = await AuthorityDBHelper.SQLQueryAsync(string.Format("select RoleName from dbo.Role where rolepk={0}", item.RoleFK));
+                var role = await AuthorityDBHelper.SQLQueryAsync(string.Format("select RoleName from dbo.Role where rolepk={0}", (int)item.RoleFK));
                 item.RoleName =role.First().RoleName;
             }
             var roles = await AuthorityDBHelper.SQLQueryAsync("select * from dbo.Role");
@@ -109,7 +109,7 @@ namespace SOLDANO.AuthorityCentral.Controllers
             var Pages = await AuthorityDBHelper.SQLQueryAsync("select * from dbo.PageAuthority");
             foreach (var item in Pages)
             {
-                var role = await AuthorityDBHelper.SQLQueryAsync(string.Format("select RoleName from dbo.Role where rolepk={0}", item.RoleFK));
+                var role = await AuthorityDBHelper.SQLQueryAsync(string.Format("select RoleName from dbo.Role where rolepk={0}", (int)item.RoleFK));
                 item.RoleName = role.First().RoleName;
             }
             var roles = await AuthorityDBHelper.SQLQueryAsync("select * from dbo.Role");
