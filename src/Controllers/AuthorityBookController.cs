@@ -43,8 +43,14 @@ namespace SOLDANO.AuthorityCentral.Controllers
             {
                 throw ex;
             }
+            finally
+            {
+                dc.Dispose();
+            }
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteRole(int pk)
         {
             try
@@ -96,7 +102,13 @@ namespace SOLDANO.AuthorityCentral.Controllers
             {
                 throw ex;
             }
+            finally
+            {
+                dc.Dispose();
+            }
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteAuthority(int pk)
         {
             int result = AuthorityDBHelper.SQLExcute(string.Format("delete from dbo.Authority where Authoritypk={0}", pk));
@@ -129,12 +141,12 @@ namespace SOLDANO.AuthorityCentral.Controllers
             {
                 string sql = "";
                 string safeController = (controller ?? "").Replace("'", "''");
-                foreach (string item in pages)
+                foreach (string item in pages ?? new string[0])
                 {
                     sql +=string.Format( "insert into dbo.PageAuthority values('{0}','{1}','{2}','{3}');",rolefk,safeController,(item ?? "").Replace("'", "''"), System.DateTime.Now.ToString());
                 }
-                int result = AuthorityDBHelper.SQLExcute(sql);
-                return Json(new {msg="Create Success"},JsonRequestBehavior.AllowGet);
+                int result = sql == "" ? 0 : AuthorityDBHelper.SQLExcute(sql);
+                return Json(new {msg=result > 0 ? "Create Success" : "Create Failed"},JsonRequestBehavior.AllowGet);
             }
             catch (Exception ex)
             {
@@ -142,6 +154,8 @@ namespace SOLDANO.AuthorityCentral.Controllers
             }
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeletePageAuthority(int pk)
         {
             int result = AuthorityDBHelper.SQLExcute(string.Format("delete from dbo.PageAuthority where PageAuthoritypk={0}", pk));
@@ -162,7 +176,7 @@ namespace SOLDANO.AuthorityCentral.Controllers
             foreach (Type t in controllers)
             {
 
-                List<MethodInfo> methods = t.GetMethods().Where(a => a.IsPublic && !a.IsAbstract && !a.IsConstructor && !a.IsVirtual && !a.IsSpecialName && !a.IsSecuritySafeCritical).ToList();
+                List<MethodInfo> methods = t.GetMethods().Where(a => a.IsPublic && !a.IsAbstract && !a.IsConstructor && !a.IsVirtual && !a.IsSpecialName && !a.IsSecuritySafeCritical && !a.DeclaringType.IsAssignableFrom(typeof(Controller))).ToList();
                 foreach (MethodInfo m in methods)
                 {
                     var ca = new ControllerAndActions();
@@ -196,9 +210,16 @@ namespace SOLDANO.AuthorityCentral.Controllers
             Assembly[] asses = AppDomain.CurrentDomain.GetAssemblies();
             foreach (Assembly a in asses)
             {
-                types = a.GetTypes();
+                try
+                {
+                    types = a.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
                 //循环每个类型，并判断是否该类型是否继承了Controller类
-                controllers.AddRange(types.Where(t => typeof(Controller).IsAssignableFrom(t)).ToList());
+                controllers.AddRange(types.Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(Controller))).ToList());
             }
             return controllers;
         }

@@ -16,31 +16,30 @@ namespace SOLDANO.AuthorityCentral.Helpers
         public static void Initialization(string dbname)
         {
             DataBaseConnectionName = dbname;
-            // Only the Role table is checked, so if Role exists while Authority or PageAuthority
-            // does not, those two are never created.
-            if (CheckHasTable())
-                return;
-
-            // Role must be created first because the foreign keys added for Authority and
-            // PageAuthority reference dbo.Role(RolePK).
-            CreateTable("Role", 1);
+            // Each table is checked on its own, so one that an earlier start failed to create is
+            // created now. Role must be created first because the foreign keys added for
+            // Authority and PageAuthority reference dbo.Role(RolePK).
+            if (!CheckHasTable("Role"))
+                CreateTable("Role", 1);
             
-            CreateTable("Authority", 2);
+            if (!CheckHasTable("Authority"))
+                CreateTable("Authority", 2);
            
-            CreateTable("PageAuthority", 3);
+            if (!CheckHasTable("PageAuthority"))
+                CreateTable("PageAuthority", 3);
 
         }
 
-        private static bool CheckHasTable()
+        private static bool CheckHasTable(string v)
         {
             DbContext db = new DbContext(DataBaseConnectionName);
             try
             {
-                // Finds the table through information_schema, so a database with no Role table
-                // gives 0 rather than an error.
-                string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'dbo' AND table_name = 'Role';";
+                // Finds the table through information_schema, so a database without it gives 0
+                // rather than an error.
+                string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'dbo' AND table_name = @p0;";
                 
-                var res = db.Database.SqlQuery<int>(sql).First();
+                var res = db.Database.SqlQuery<int>(sql, v).First();
                 if (res > 0)
                     return true;
                 return false;
@@ -48,6 +47,10 @@ namespace SOLDANO.AuthorityCentral.Helpers
             catch (System.Exception )
             {
                 throw;
+            }
+            finally
+            {
+                db.Dispose();
             }
 
 
