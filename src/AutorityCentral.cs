@@ -39,12 +39,12 @@ namespace SOLDANO.AuthorityCentral
                         var rd = filterContext.RouteData.Values.Values;
                         // Relies on the route values being ordered with the controller first and
                         // the action second, as the default route registers them.
-                        var controler = rd.First();
+                        var controller = rd.First();
                         var page = rd.ElementAt(1);
                         IEnumerable<dynamic> pages=null;
                     // The async query is run on a pool thread and waited on synchronously because
                     // this override cannot be async.
-                    var task = Task.Run(async () => { pages = await QueryAsync("select RoleFK from dbo.PageAuthority where controllername=@controllername and actionname=@actionname", new Dictionary<string, object> { { "@controllername", Convert.ToString(controler) }, { "@actionname", Convert.ToString(page) } }); });
+                    var task = Task.Run(async () => { pages = await QueryAsync("select RoleFK from dbo.PageAuthority where controllername=@controllername and actionname=@actionname", new Dictionary<string, object> { { "@controllername", Convert.ToString(controller) }, { "@actionname", Convert.ToString(page) } }); });
                         task.Wait();
                         // A page with no PageAuthority rows is open to everyone.
                         if (pages.Count() == 0)

@@ -207,8 +207,8 @@ namespace SOLDANO.AuthorityCentral.Controllers
         {
             Type[] types = Assembly.GetExecutingAssembly().GetTypes();
             List<Type> controllers = new List<Type>();
-            Assembly[] asses = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (Assembly a in asses)
+            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            foreach (Assembly a in assemblies)
             {
                 try
                 {

@@ -30,7 +30,7 @@ namespace SOLDANO.AuthorityCentral.Helpers
 
         }
 
-        private static bool CheckHasTable(string v)
+        private static bool CheckHasTable(string tableName)
         {
             DbContext db = new DbContext(DataBaseConnectionName);
             try
@@ -39,7 +39,7 @@ namespace SOLDANO.AuthorityCentral.Helpers
                 // rather than an error.
                 string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'dbo' AND table_name = @p0;";
                 
-                var res = db.Database.SqlQuery<int>(sql, v).First();
+                var res = db.Database.SqlQuery<int>(sql, tableName).First();
                 if (res > 0)
                     return true;
                 return false;
@@ -60,18 +60,18 @@ namespace SOLDANO.AuthorityCentral.Helpers
         /// user-to-role table, and 3 the page-to-role table. The table name is inserted into the
         /// SQL text directly.
         /// </summary>
-        private static bool CreateTable(string v,int type)
+        private static bool CreateTable(string tableName,int type)
         {
             DbContext db = new DbContext(DataBaseConnectionName);
             try
             {
                 string sql = "";
                 if (type == 1)
-                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleName nvarchar(100),Description nvarchar(1000), UPDATED datetime2(3) )";
+                    sql = $"create table dbo.{tableName} ({tableName}PK int IDENTITY(1,1) primary key,RoleName nvarchar(100),Description nvarchar(1000), UPDATED datetime2(3) )";
                 if (type == 2)
-                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleFK int not null,UserID nvarchar(100) not null, UPDATED datetime2(3) )";
+                    sql = $"create table dbo.{tableName} ({tableName}PK int IDENTITY(1,1) primary key,RoleFK int not null,UserID nvarchar(100) not null, UPDATED datetime2(3) )";
                 if (type == 3)
-                    sql = $"create table dbo.{v} ({v}PK int IDENTITY(1,1) primary key,RoleFK int not null,ControllerName nvarchar(100),ActionName nvarchar(100), UPDATED datetime2(3) )";
+                    sql = $"create table dbo.{tableName} ({tableName}PK int IDENTITY(1,1) primary key,RoleFK int not null,ControllerName nvarchar(100),ActionName nvarchar(100), UPDATED datetime2(3) )";
 
                 var res = db.Database.ExecuteSqlCommand(sql);
                 // Each foreign key is added in a separate statement once its table exists.
