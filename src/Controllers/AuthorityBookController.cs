@@ -192,20 +192,18 @@ namespace SOLDANO.AuthorityCentral.Controllers
                     {
                         ca.IsGet = true;
                     }
-                    bool IsReturnValue = m.ReturnType.BaseType == typeof(ViewResultBase);
-                    ca.IsPage = IsReturnValue;
+                    ca.IsPage = m.ReturnType.BaseType == typeof(ViewResultBase);
                     ca.IsPage = ca.IsPage || HasPage(ca.ControllerName, m.Name);
                     Cand.Add(ca);
 
                 }
             }
-            var result = Json(Cand, JsonRequestBehavior.AllowGet);  
-            return result;
+            return Json(Cand, JsonRequestBehavior.AllowGet);
         }
         //获取当前应用程序域中所有控制器的类型（存于一个List中）
         private List<Type> GetControllers()
         {
-            Type[] types = Assembly.GetExecutingAssembly().GetTypes();
+            Type[] types;
             List<Type> controllers = new List<Type>();
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (Assembly a in assemblies)

@@ -39,10 +39,7 @@ namespace SOLDANO.AuthorityCentral.Helpers
                 // rather than an error.
                 string sql = "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'dbo' AND table_name = @p0;";
                 
-                var res = db.Database.SqlQuery<int>(sql, tableName).First();
-                if (res > 0)
-                    return true;
-                return false;
+                return db.Database.SqlQuery<int>(sql, tableName).First() > 0;
             }
             catch (System.Exception )
             {
@@ -73,20 +70,20 @@ namespace SOLDANO.AuthorityCentral.Helpers
                 if (type == 3)
                     sql = $"create table dbo.{tableName} ({tableName}PK int IDENTITY(1,1) primary key,RoleFK int not null,ControllerName nvarchar(100),ActionName nvarchar(100), UPDATED datetime2(3) )";
 
-                var res = db.Database.ExecuteSqlCommand(sql);
+                db.Database.ExecuteSqlCommand(sql);
                 // Each foreign key is added in a separate statement once its table exists.
                 if (type == 2)
                 {
                     sql = "ALTER TABLE dbo.Authority "
                         +"ADD CONSTRAINT Authority_Role "
                         +"FOREIGN KEY(RoleFK) REFERENCES dbo.Role(RolePK); ";
-                    res = db.Database.ExecuteSqlCommand(sql);
+                    db.Database.ExecuteSqlCommand(sql);
                 }else if (type == 3)
                 {
                     sql = "ALTER TABLE dbo.PageAuthority "
                         + "ADD CONSTRAINT PageAuthority_Role "
                         + "FOREIGN KEY(RoleFK) REFERENCES dbo.Role(RolePK); ";
-                    res = db.Database.ExecuteSqlCommand(sql);
+                    db.Database.ExecuteSqlCommand(sql);
                 }
                
                 
@@ -110,8 +107,7 @@ namespace SOLDANO.AuthorityCentral.Helpers
             DbContext db = new DbContext(DataBaseConnectionName);
             try
             {
-                var res = db.Database.ExecuteSqlCommand(sql);
-                return res;
+                return db.Database.ExecuteSqlCommand(sql);
             }
             catch (System.Exception e)
             {
@@ -129,9 +125,7 @@ namespace SOLDANO.AuthorityCentral.Helpers
             DbContext db = new DbContext(DataBaseConnectionName);
             try
             {
-                var res = await DynamicListFromSql(db, sql);
-
-                return res;
+                return await DynamicListFromSql(db, sql);
             }
             catch (System.Exception e)
             {
